@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -182,8 +183,13 @@ namespace EldaRix
                         return;
                     }
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
+                    throw;
+                }
+                catch (Win32Exception)
+                {
+                    // The installer could not be started: not a download failure
                     throw;
                 }
                 catch (Exception ex)
@@ -228,14 +234,8 @@ namespace EldaRix
             DownloadProgress.IsIndeterminate = false;
             DownloadProgress.Value = 100;
 
-            string args = ForwardedArgs.Length > 0
-                ? string.Join(" ", ForwardedArgs.Select(a => a.Contains(' ') ? $"\"{a}\"" : a))
-                : "";
-
-            Process.Start(new ProcessStartInfo
+            Process.Start(new ProcessStartInfo(exePath, ForwardedArgs)
             {
-                FileName = exePath,
-                Arguments = args,
                 UseShellExecute = true,
                 WorkingDirectory = Path.GetDirectoryName(exePath)!
             });
