@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 
 namespace EldaRix
 {
@@ -95,8 +94,7 @@ namespace EldaRix
                     await Task.Delay(2000, ct);
                 }
 
-                string cacheDir = CacheDir;
-                string tempPath = Path.Combine(cacheDir, $"downloading_{Guid.NewGuid():N}.tmp");
+                string tempPath = Path.Combine(CacheDir, $"downloading_{Guid.NewGuid():N}.tmp");
 
                 try
                 {
